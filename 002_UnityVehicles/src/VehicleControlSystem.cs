@@ -103,7 +103,7 @@ namespace Unity.Vehicles
                             // According to selected engine velocity calculation mode...
                             if (vehicleControlData.EngineAngularVelocityCalculation == VehicleControlAuthoring.EngineAngularVelocityCalculationType.Maximum)
                             {
-                                if (math.abs(vehicleWheel.AngularVelocity) > sumWheelAngularVelocity)
+                                if (math.abs(vehicleWheel.AngularVelocity) > math.abs(sumWheelAngularVelocity))
                                 {
                                     // ... Use fastest running wheel
                                     sumWheelAngularVelocity = vehicleWheel.AngularVelocity;
@@ -116,7 +116,7 @@ namespace Unity.Vehicles
                             }
                             else if ((int)vehicleControlData.EngineAngularVelocityCalculation == (int)VehicleControlAuthoring.EngineAngularVelocityCalculationType.Minimum)
                             {
-                                if (math.abs(vehicleWheel.AngularVelocity) < sumWheelAngularVelocity)
+                                if (math.abs(vehicleWheel.AngularVelocity) < math.abs(sumWheelAngularVelocity))
                                 {
                                     // ... Use slowest running wheel
                                     sumWheelAngularVelocity = vehicleWheel.AngularVelocity;
@@ -129,7 +129,8 @@ namespace Unity.Vehicles
                                 // Sum wheel angular velocity for average calculation
                                 sumWheelAngularVelocity += vehicleWheel.AngularVelocity;
                                 sumWheelRadius += wheel.Radius;
-                                VehicleUtilities.GetHitBodyVelocity(in PhysicsWorld, in vehicleWheel.WheelHit, out sumWheelContactVelocity);
+                                VehicleUtilities.GetHitBodyVelocity(in PhysicsWorld, in vehicleWheel.WheelHit, out float3 wheelContactVelocity);
+                                sumWheelContactVelocity += wheelContactVelocity;
                             }
                         }
                     }

@@ -635,7 +635,7 @@ namespace Unity.Vehicles
                             {
                                 float t = (otherWd.SubsteppedSuspensionLength - wd.SubsteppedSuspensionLength)
                                           * wheelComp.AntiRollBarStiffness * 0.5f * simulationTimestep;
-                                wd.SuspensionStepImpulse += t;
+                                wd.SuspensionStepImpulse += t * wheelOnVehicle.WheelHit.SurfaceNormal;
                             }
                         }
 
