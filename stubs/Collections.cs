@@ -18,7 +18,6 @@ namespace Unity.Burst.Intrinsics
 {
     public struct v128
     {
-        public ulong ULong0, ULong1;
     }
 }
 
@@ -26,9 +25,6 @@ namespace Unity.Jobs
 {
     public struct JobHandle
     {
-        public void Complete()
-        {
-        }
     }
 
     public interface IJob
@@ -88,7 +84,6 @@ namespace Unity.Collections
         }
 
         public int Length => m_Array.Length;
-        public bool IsCreated => m_Array != null;
 
         public T this[int index]
         {

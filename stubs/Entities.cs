@@ -543,7 +543,6 @@ namespace Unity.Entities
             m_Store = entityManager.Box<T>(entity);
         }
 
-        public bool IsValid => m_Store != null;
         public ref readonly T ValueRO => ref m_Store.Value;
     }
 
@@ -755,11 +754,8 @@ namespace Unity.Entities
 
         public World(string name)
         {
-            Name = name;
         }
 
-        public static World DefaultGameObjectInjectionWorld { get; set; }
-        public string Name { get; }
         public EntityManager EntityManager { get; } = new EntityManager();
         public TimeData Time { get; private set; }
 
@@ -839,7 +835,6 @@ namespace Unity.Entities
             }
             World world = new World(defaultWorldName);
             world.AddSystems(SystemTypes(assemblies, f => f == null || (f.FilterFlags & (WorldSystemFilterFlags.LocalSimulation | WorldSystemFilterFlags.ClientSimulation)) != 0));
-            World.DefaultGameObjectInjectionWorld = world;
             return world;
         }
 

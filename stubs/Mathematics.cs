@@ -17,12 +17,8 @@ namespace Unity.Mathematics
         }
 
         public static float2 zero => default;
-        public static float2 operator +(float2 a, float2 b) => new float2(a.x + b.x, a.y + b.y);
-        public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
-        public static float2 operator *(float2 a, float b) => new float2(a.x * b, a.y * b);
         public static implicit operator float2(UnityEngine.Vector2 v) => new float2(v.x, v.y);
         public static implicit operator UnityEngine.Vector2(float2 v) => new UnityEngine.Vector2(v.x, v.y);
-        public override string ToString() => $"({x:0.##}, {y:0.##})";
     }
 
     public struct float3

@@ -75,7 +75,6 @@ namespace Unity.Physics
         public float3 Center;
         public quaternion Orientation;
         public float3 Size;
-        public float BevelRadius;
     }
 
     public struct SphereGeometry

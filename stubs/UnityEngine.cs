@@ -17,12 +17,11 @@ namespace UnityEngine
         public string name;
 
         /// <summary>
-        /// A copy of a GameObject with copies of its components, or of a lone object.
+        /// A copy of a GameObject with copies of its components.
         /// </summary>
         public static T Instantiate<T>(T original) where T : Object
         {
-            if (original is not GameObject gameObject)
-                return (T)original.MemberwiseClone();
+            GameObject gameObject = original as GameObject;
             GameObject copy = new GameObject(gameObject.name);
             copy.transform.SetPositionAndRotation(gameObject.transform.position, gameObject.transform.rotation);
             foreach (Component component in gameObject.m_Components.Skip(1))
@@ -72,8 +71,7 @@ namespace UnityEngine
 
     public enum FindObjectsSortMode
     {
-        None,
-        InstanceID
+        None
     }
 
     public sealed class GameObject : Object
@@ -105,11 +103,7 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 
@@ -189,11 +183,7 @@ namespace UnityEngine
 
     public enum RuntimeInitializeLoadType
     {
-        AfterSceneLoad,
-        BeforeSceneLoad,
-        AfterAssembliesLoaded,
-        BeforeSplashScreen,
-        SubsystemRegistration
+        AfterAssembliesLoaded
     }
 
     /// <summary>
