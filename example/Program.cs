@@ -31,7 +31,11 @@ foreach (string step in args)
             InputSystem.Update();
             Entity controlled = ControlledVehicle();
             if (em.HasComponent<VehicleControlEvent>(controlled))
-                events.AddRange(Enumerable.Range(0, em.GetBuffer<VehicleControlEvent>(controlled).Length).Select(e => em.GetBuffer<VehicleControlEvent>(controlled)[e].EventType.ToString()));
+            {
+                DynamicBuffer<VehicleControlEvent> controlEvents = em.GetBuffer<VehicleControlEvent>(controlled);
+                for (int e = 0; e < controlEvents.Length; e++)
+                    events.Add(controlEvents[e].EventType.ToString());
+            }
         }
         Console.WriteLine(Describe());
         events.Clear();

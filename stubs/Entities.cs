@@ -337,9 +337,7 @@ namespace Unity.Entities
         /// </summary>
         public Entity Instantiate(Entity srcEntity)
         {
-            List<Entity> group = HasComponent<LinkedEntityGroup>(srcEntity)
-                ? BufferBox<LinkedEntityGroup>(srcEntity).Items.Select(e => e.Value).ToList()
-                : new List<Entity> { srcEntity };
+            List<Entity> group = LinkedGroup(srcEntity);
             Dictionary<Entity, Entity> map = group.ToDictionary(e => e, e => CreateEntity());
             foreach (Entity source in group)
             {
@@ -355,6 +353,16 @@ namespace Unity.Entities
                 to.DisabledComponents.UnionWith(from.DisabledComponents.Where(to.Components.ContainsKey));
             }
             return map[srcEntity];
+        }
+
+        /// <summary>
+        /// The entity's LinkedEntityGroup, or the entity alone.
+        /// </summary>
+        private List<Entity> LinkedGroup(Entity entity)
+        {
+            return HasComponent<LinkedEntityGroup>(entity)
+                ? BufferBox<LinkedEntityGroup>(entity).Items.Select(e => e.Value).ToList()
+                : new List<Entity> { entity };
         }
 
         private static object RemapEntities(object value, Dictionary<Entity, Entity> map)
@@ -378,10 +386,7 @@ namespace Unity.Entities
         /// </summary>
         public void DestroyEntity(Entity entity)
         {
-            List<Entity> group = HasComponent<LinkedEntityGroup>(entity)
-                ? BufferBox<LinkedEntityGroup>(entity).Items.Select(e => e.Value).ToList()
-                : new List<Entity> { entity };
-            foreach (Entity member in group.Where(Exists))
+            foreach (Entity member in LinkedGroup(entity).Where(Exists))
             {
                 EntityData data = Data(member);
                 foreach (Type type in data.Components.Keys.Where(t => !IsCleanup(t)).ToList())
