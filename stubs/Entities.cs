@@ -193,7 +193,6 @@ namespace Unity.Entities
     /// <summary>
     /// Runs once per world update, with the world's delta time.
     /// </summary>
-    [UpdateInGroup(typeof(SimulationSystemGroup), OrderFirst = true)]
     public class FixedStepSimulationSystemGroup : ComponentSystemGroup
     {
     }

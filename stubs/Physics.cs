@@ -202,10 +202,14 @@ namespace Unity.Physics
                 : RaySphere(origin, direction, collider.Radius + radius, out fraction, out normal);
             if (!hit || fraction > collector.MaxFraction)
                 return;
+            // From inside, the cast starts below the surface: the hit point is moved out to it.
+            float3 point = origin + direction * fraction;
             collector.AddHit(new ColliderCastHit
             {
                 Fraction = fraction,
-                Position = math.transform(worldFromShape, origin + direction * fraction - normal * radius),
+                Position = math.transform(worldFromShape, collider.Type == ColliderType.Box
+                    ? point - normal * (math.dot(point, normal) - math.dot(collider.Size * 0.5f, normal * normal))
+                    : normal * collider.Radius),
                 SurfaceNormal = math.rotate(worldFromShape.rot, normal),
                 Entity = entity,
                 RigidBodyIndex = bodyIndex

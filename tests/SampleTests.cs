@@ -201,6 +201,18 @@ namespace Tests
         }
 
         [Fact]
+        public void AMarkLiesAcrossTheWheelsSlip()
+        {
+            using Game game = new Game();
+            game.Run(60);
+            game.Set("Handbrake", 1f);
+            game.Em.SetComponentData(game.Vehicle, new PhysicsVelocity { Linear = new float3(5f, 0f, 5f) });
+            game.Run(3);
+            SkidmarkGenerator.Section section = game.Get<VehicleManagedCleanup>(game.Vehicle).SkidmarkGenerators[2].GetComponent<SkidmarkGenerator>().Sections.Last();
+            Assert.True(math.abs(math.dot(section.Tangent, math.normalize(new float3(1f, 0f, 1f)))) < 0.2f);
+        }
+
+        [Fact]
         public void IsAnyControlInputTrueCountsAVectorOnlyWhenItIsNonzero()
         {
             VehicleManagedReferences references = new GameObject().AddComponent<VehicleManagedReferences>();

@@ -160,7 +160,7 @@ namespace Unity.Vehicles.Samples
                             if (math.lengthsq(wheel.FrictionSpeed) > 0.0001f)
                             {
                                 frictionTangent =
-                                    math.normalize(right * wheel.FrictionSpeed.x + tangent * wheel.FrictionSpeed.y);
+                                    math.normalize(right * wheel.FrictionSpeed.x - tangent * wheel.FrictionSpeed.y);
                                 // A cross product with a nearly parallel normal would be near zero
                                 // and normalize badly.
                                 if (math.dot(frictionTangent, normal) < 0.99f)
