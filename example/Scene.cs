@@ -13,7 +13,7 @@ namespace Example
 {
     /// <summary>
     /// The sample scene as baking leaves it, built in code: a static ground, a car, a manual truck
-    /// that tows a second body, the player, the orbit camera and the GameSetup singleton.
+    /// whose prefab holds a second body placed behind it at spawn, the player, the orbit camera and the GameSetup singleton.
     /// </summary>
     public static class Scene
     {

@@ -46,16 +46,12 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Invalid,
-        None,
         Temp,
-        TempJob,
         Persistent
     }
 
     public enum NativeArrayOptions
     {
-        UninitializedMemory,
         ClearMemory
     }
 

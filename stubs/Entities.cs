@@ -96,7 +96,6 @@ namespace Unity.Entities
     [Flags]
     public enum EntityQueryOptions
     {
-        Default = 0,
         IncludePrefab = 1,
         IncludeDisabledEntities = 2
     }
@@ -104,9 +103,7 @@ namespace Unity.Entities
     [Flags]
     public enum WorldSystemFilterFlags
     {
-        Default = 0,
         LocalSimulation = 1,
-        ServerSimulation = 2,
         ClientSimulation = 4,
         BakingSystem = 8
     }
@@ -127,7 +124,6 @@ namespace Unity.Entities
     {
         public readonly Type GroupType;
         public bool OrderFirst;
-        public bool OrderLast;
 
         public UpdateInGroupAttribute(Type groupType)
         {
@@ -540,14 +536,9 @@ namespace Unity.Entities
 
     public struct RefRO<T>
     {
-        private readonly Store<T> m_Store;
-
         internal RefRO(EntityManager entityManager, Entity entity)
         {
-            m_Store = entityManager.Box<T>(entity);
         }
-
-        public ref readonly T ValueRO => ref m_Store.Value;
     }
 
     public readonly struct EnabledRefRW<T>
@@ -781,7 +772,7 @@ namespace Unity.Entities
         }
 
         /// <summary>
-        /// OrderFirst, then the rest, then OrderLast; UpdateBefore and UpdateAfter between
+        /// OrderFirst, then the rest; UpdateBefore and UpdateAfter between
         /// siblings; otherwise by name.
         /// </summary>
         internal static List<Type> SortSystems(List<Type> systems)
@@ -789,7 +780,7 @@ namespace Unity.Entities
             int Bucket(Type t)
             {
                 UpdateInGroupAttribute attribute = t.GetCustomAttribute<UpdateInGroupAttribute>();
-                return attribute == null ? 1 : attribute.OrderFirst ? 0 : attribute.OrderLast ? 2 : 1;
+                return attribute != null && attribute.OrderFirst ? 0 : 1;
             }
             bool MustPrecede(Type a, Type b) => Bucket(a) < Bucket(b)
                 || a.GetCustomAttributes<UpdateBeforeAttribute>().Any(x => x.SystemType == b)

@@ -1,6 +1,6 @@
 // Stand-in for the engine's math library (Unity.Mathematics): the vector, quaternion, matrix and
-// rigid-transform types and the math functions that the project calls, with their conversions to
-// and from the engine's Vector2, Vector3 and Quaternion. Leaves out swizzles, integer and double
+// rigid-transform types and the math functions that the project calls, with their conversions from
+// the engine's Vector2 and to and from its Vector3 and Quaternion. Leaves out swizzles, integer and double
 // vectors, SIMD and every function nothing calls.
 using System;
 
@@ -18,7 +18,6 @@ namespace Unity.Mathematics
 
         public static float2 zero => default;
         public static implicit operator float2(UnityEngine.Vector2 v) => new float2(v.x, v.y);
-        public static implicit operator UnityEngine.Vector2(float2 v) => new UnityEngine.Vector2(v.x, v.y);
     }
 
     public struct float3

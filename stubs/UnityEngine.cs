@@ -213,12 +213,11 @@ namespace UnityEngine
 
 namespace UnityEngine.Serialization
 {
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class FormerlySerializedAsAttribute : Attribute
+    /// <summary>
+    /// Present so that the namespace exists; the project uses nothing from it.
+    /// </summary>
+    internal static class SerializationNamespace
     {
-        public FormerlySerializedAsAttribute(string oldName)
-        {
-        }
     }
 }
 
