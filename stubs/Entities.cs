@@ -62,7 +62,7 @@ namespace Unity.Entities
     }
 
     /// <summary>
-    /// Every entity counts as having it.
+    /// Every entity counts as having it, unless it holds it disabled.
     /// </summary>
     public struct Simulate : IComponentData
     {
@@ -411,17 +411,18 @@ namespace Unity.Entities
         }
 
         /// <summary>
-        /// Required components must be there and enabled; excluded ones absent or disabled.
+        /// Required components must be there, and enabled unless enabledOnly is false; excluded ones
+        /// absent or disabled.
         /// </summary>
-        internal bool Matches(EntityData data)
+        internal bool Matches(EntityData data, bool enabledOnly = true)
         {
             return (Options.HasFlag(EntityQueryOptions.IncludePrefab) || !data.Components.ContainsKey(typeof(Prefab)))
                 && (Options.HasFlag(EntityQueryOptions.IncludeDisabledEntities) || !data.Components.ContainsKey(typeof(Disabled)))
-                && All.All(t => t == typeof(Simulate) || data.HasEnabled(t))
+                && All.All(t => (t == typeof(Simulate) || data.Components.ContainsKey(t)) && !(enabledOnly && data.DisabledComponents.Contains(t)))
                 && !None.Any(data.HasEnabled);
         }
 
-        internal List<Entity> ToEntityList() => m_EntityManager.m_Entities.Where(e => Matches(e.Value)).Select(e => e.Key).ToList();
+        internal List<Entity> ToEntityList(bool enabledOnly = true) => m_EntityManager.m_Entities.Where(e => Matches(e.Value, enabledOnly)).Select(e => e.Key).ToList();
 
         public int CalculateEntityCount() => ToEntityList().Count;
 
@@ -429,6 +430,8 @@ namespace Unity.Entities
         /// Every entity is its own chunk here.
         /// </summary>
         public int CalculateChunkCount() => CalculateEntityCount();
+
+        public int CalculateChunkCountWithoutFiltering() => ToEntityList(false).Count;
 
         public void CompleteDependency()
         {
@@ -685,7 +688,7 @@ namespace Unity.Entities
 
     public sealed class SystemState
     {
-        private readonly List<EntityQuery> m_RequiredQueries = new List<EntityQuery>();
+        private readonly List<EntityQuery[]> m_RequiredQueries = new List<EntityQuery[]>();
         internal readonly object System;
         internal readonly List<SystemState> Children = new List<SystemState>();
 
@@ -701,7 +704,8 @@ namespace Unity.Entities
         public Allocator WorldUpdateAllocator => Allocator.Temp;
 
         public void RequireForUpdate<T>() => RequireForUpdate(new SystemAPIQueryBuilder(EntityManager).WithAll<T>().Build());
-        public void RequireForUpdate(EntityQuery query) => m_RequiredQueries.Add(query);
+        public void RequireForUpdate(EntityQuery query) => m_RequiredQueries.Add(new[] { query });
+        public void RequireAnyForUpdate(params EntityQuery[] queries) => m_RequiredQueries.Add(queries);
 
         /// <summary>
         /// Calls the system's method of that name, whatever its access, if it has one.
@@ -731,7 +735,7 @@ namespace Unity.Entities
         {
             if (System is ComponentSystemGroup)
                 Children.ForEach(child => child.Update());
-            else if (m_RequiredQueries.All(q => q.CalculateEntityCount() > 0))
+            else if (m_RequiredQueries.All(queries => queries.Any(q => q.CalculateEntityCount() > 0)))
                 Call("OnUpdate");
         }
     }
@@ -949,7 +953,8 @@ namespace Unity.Entities
 
     /// <summary>
     /// Runs an IJobEntity at once over the entities that its Execute parameters and its WithAll
-    /// and WithNone attributes match; ref components are written back after each call.
+    /// and WithNone attributes match; ref components are written back after each call. A chunk's
+    /// index counts the entities that match before disabled components are filtered out.
     /// </summary>
     public static class IJobEntityExtensions
     {
@@ -968,11 +973,12 @@ namespace Unity.Entities
             query.None.AddRange(job.GetType().GetCustomAttributes<WithNoneAttribute>().SelectMany(a => a.Types));
 
             IJobEntityChunkBeginEnd chunkJob = job as IJobEntityChunkBeginEnd;
-            List<Entity> entities = query.ToEntityList();
+            List<Entity> entities = query.ToEntityList(false);
+            List<Entity> enabledEntities = query.ToEntityList();
             for (int chunkIndex = 0; chunkIndex < entities.Count; chunkIndex++)
             {
                 Entity entity = entities[chunkIndex];
-                if (chunkJob != null && !chunkJob.OnChunkBegin(default, chunkIndex, false, default))
+                if (!enabledEntities.Contains(entity) || chunkJob != null && !chunkJob.OnChunkBegin(default, chunkIndex, false, default))
                     continue;
                 object[] args = types.Select(t => t == typeof(Entity) ? entity : SystemAPI.Element(t, entityManager, entity)).ToArray();
                 try

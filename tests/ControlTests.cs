@@ -33,7 +33,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SteeringFollowsTheInputAtSteerSpeed()
+        public void SteeringFollowsTheInputAtSteerSpeedAndItsSensitivityAtTheSpeed()
         {
             using Game game = new Game();
             game.Run(30);
@@ -44,6 +44,11 @@ namespace Tests
             Assert.Equal(-1f, game.Controls.SteeringPosition, 4);
             Assert.Equal(-0.6f * 1.1f, game.Wheels[0].SteerAngle, 4);
             Assert.Equal(-0.6f, game.Wheels[1].SteerAngle, 4);
+
+            game.Em.SetComponentData(game.Vehicle, game.Controls with { SteeringSensitivitySpeedReference = 1f });
+            game.Em.SetComponentData(game.Vehicle, new PhysicsVelocity { Linear = game.Transform.Forward() * 5f });
+            game.Run(30);
+            Assert.Equal(-0.4f, game.Controls.SteeringPosition, 4);
         }
 
         [Fact]

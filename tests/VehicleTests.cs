@@ -113,6 +113,22 @@ namespace Tests
         }
 
         [Fact]
+        public void AVehicleOutOfTheSimulationLeavesTheNextOneSettling()
+        {
+            using Game game = new Game();
+            game.Run(1);
+            Entity parked = game.Vehicle;
+            Entity next = game.Em.Instantiate(game.Prefab(0));
+            game.Em.SetComponentData(next, LocalTransform.FromPositionRotation(game.Transform.Position + new float3(5f, 0f, 0f), game.Transform.Rotation));
+            game.Em.AddComponent<Simulate>(parked);
+            game.Em.SetComponentEnabled<Simulate>(parked, false);
+            game.Run(90);
+
+            Assert.InRange(game.Get<LocalTransform>(next).Position.y, 0.45f, 0.6f);
+            Assert.All(Enumerable.Range(0, 4), i => Assert.True(game.Em.GetBuffer<WheelOnVehicle>(next)[i].IsGrounded));
+        }
+
+        [Fact]
         public void ThrottleDrivesTheBodyForwardAndBrakesStopTheRollingWheels()
         {
             using Game game = new Game();

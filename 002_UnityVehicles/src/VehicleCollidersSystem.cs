@@ -26,7 +26,7 @@ namespace Unity.Vehicles
 		[BurstCompile]
 		internal void OnCreate(ref SystemState state)
 		{
-			state.RequireForUpdate(SystemAPI.QueryBuilder().WithAll<VehicleUpdateColliders, PhysicsCollider>().Build());
+			state.RequireAnyForUpdate(SystemAPI.QueryBuilder().WithAll<VehicleUpdateColliders, PhysicsCollider>().Build(), SystemAPI.QueryBuilder().WithAll<VehicleColliderCleanup>().WithNone<Vehicle>().Build());
 			_createdVehicleColliders = new NativeHashMap<Entity, BlobAssetReference<Collider>>(128, Allocator.Persistent);
 		}
 

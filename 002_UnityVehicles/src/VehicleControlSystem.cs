@@ -72,7 +72,7 @@ namespace Unity.Vehicles
                 float surgeVelocity = localPhysicsVelocityLinear.z;
 
                 // Update steering
-                float desiredSteeringPosition = math.lerp(vehicleControlData.SteeringSensitivityLowSpeed * vehicleControl.RawSteeringInput, vehicleControlData.SteeringSensitivityHighSpeed * vehicleControl.RawSteeringInput, math.abs(surgeVelocity) / vehicleControlData.SteeringSensitivitySpeedReference);
+                float desiredSteeringPosition = math.lerp(vehicleControlData.SteeringSensitivityLowSpeed * vehicleControl.RawSteeringInput, vehicleControlData.SteeringSensitivityHighSpeed * vehicleControl.RawSteeringInput, math.saturate(math.abs(surgeVelocity) / vehicleControlData.SteeringSensitivitySpeedReference));
                 // The position moves toward the target by at most SteerSpeed * DeltaTime per
                 // update; 2 * 0.02 = 0.04.
                 vehicleControlData.SteeringPosition = MathUtilities.StepTowards(vehicleControlData.SteeringPosition, desiredSteeringPosition, vehicleControlData.SteerSpeed * DeltaTime);

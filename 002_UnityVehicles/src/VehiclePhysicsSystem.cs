@@ -73,7 +73,7 @@ namespace Unity.Vehicles
                 .Build();
 
             NativeStream deferredImpulses = new NativeStream(
-                query.CalculateChunkCount(),
+                query.CalculateChunkCountWithoutFiltering(),
                 state.WorldUpdateAllocator
             );
 
