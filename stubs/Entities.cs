@@ -974,11 +974,10 @@ namespace Unity.Entities
 
             IJobEntityChunkBeginEnd chunkJob = job as IJobEntityChunkBeginEnd;
             List<Entity> entities = query.ToEntityList(false);
-            List<Entity> enabledEntities = query.ToEntityList();
             for (int chunkIndex = 0; chunkIndex < entities.Count; chunkIndex++)
             {
                 Entity entity = entities[chunkIndex];
-                if (!enabledEntities.Contains(entity) || chunkJob != null && !chunkJob.OnChunkBegin(default, chunkIndex, false, default))
+                if (!query.Matches(entityManager.Data(entity)) || chunkJob != null && !chunkJob.OnChunkBegin(default, chunkIndex, false, default))
                     continue;
                 object[] args = types.Select(t => t == typeof(Entity) ? entity : SystemAPI.Element(t, entityManager, entity)).ToArray();
                 try
