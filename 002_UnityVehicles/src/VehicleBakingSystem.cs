@@ -31,11 +31,11 @@ namespace Unity.Vehicles
             var wheelOnVehicleBufferLookup = SystemAPI.GetBufferLookup<WheelOnVehicle>();
             var wheelOnVehicleReferenceLookup = SystemAPI.GetComponentLookup<WheelOnVehicleReference>();
             var vehicleUpdateWheelDataLookup = SystemAPI.GetComponentLookup<VehicleUpdateWheelData>();
-            var vehicleCoverUpdateColliderLookup = SystemAPI.GetComponentLookup<VehicleUpdateColliders>();
-            var updateWheelDataBufferLookup = SystemAPI.GetBufferLookup<VehicleWheelEvent>();
+            var vehicleUpdateCollidersLookup = SystemAPI.GetComponentLookup<VehicleUpdateColliders>();
+            var vehicleWheelEventBufferLookup = SystemAPI.GetBufferLookup<VehicleWheelEvent>();
             // ---------------------------
 
-            foreach (var (vehicle, vehicleCollider, vehicleWheelDatas, vehiclePairWheelDatas, vehicleCoverUpdateCollider, vehicleEntity) in SystemAPI
+            foreach (var (vehicle, vehicleCollider, vehicleWheelDatas, vehiclePairWheelDatas, vehicleUpdateColliders, vehicleEntity) in SystemAPI
                          .Query<
                              RefRW<Vehicle>,
                              RefRW<Unity.Physics.PhysicsCollider>,
@@ -89,9 +89,9 @@ namespace Unity.Vehicles
                         wheelLookup,
                         ref wheelOnVehicleBufferLookup,
                         ref wheelOnVehicleReferenceLookup,
-                        ref vehicleCoverUpdateColliderLookup,
+                        ref vehicleUpdateCollidersLookup,
                         ref vehicleUpdateWheelDataLookup,
-                        ref updateWheelDataBufferLookup);
+                        ref vehicleWheelEventBufferLookup);
                 }
             }
             wheelDataList.Dispose();

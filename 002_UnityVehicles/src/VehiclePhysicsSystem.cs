@@ -522,9 +522,9 @@ namespace Unity.Vehicles
                             // Oppose sliding force on grounded wheels
                             if (wheelOnVehicle.IsGrounded)
                             {
-                                float invAngularVelocityLimit =
+                                float linearVelocityLimit =
                                     wheelOnVehicle.AngularVelocityLimit * wheelComp.Radius;
-                                float frictionSlideDelta = absFrictionSpeed.x - invAngularVelocityLimit;
+                                float frictionSlideDelta = absFrictionSpeed.x - linearVelocityLimit;
                                 if (frictionSlideDelta > 0f)
                                 {
                                     float signedForce = fz * frictionSlideDelta *
