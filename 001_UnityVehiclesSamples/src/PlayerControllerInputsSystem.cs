@@ -24,10 +24,7 @@ namespace Unity.Vehicles.Samples
         {
             float deltaTime = state.WorldUnmanaged.Time.DeltaTime;
 
-            var inputActions = default(VehicleInputActions.DefaultMapActions);
-            {
-                inputActions = InputResources.InputActions.DefaultMap;
-            }
+            var inputActions = InputResources.InputActions.DefaultMap;
 
             ComponentLookup<OrbitCameraControl> cameraControlLookup = SystemAPI.GetComponentLookup<OrbitCameraControl>();
 
@@ -75,11 +72,11 @@ namespace Unity.Vehicles.Samples
 
                         if (math.lengthsq(inputActions.LookConst.ReadValue<UnityEngine.Vector2>()) > math.lengthsq(inputActions.LookDelta.ReadValue<UnityEngine.Vector2>()))
                         {
-                            orbitCameraControl.ValueRW.Look = (float2)(inputActions.LookConst.ReadValue<UnityEngine.Vector2>() * deltaTime);
+                            orbitCameraControl.ValueRW.Look = inputActions.LookConst.ReadValue<UnityEngine.Vector2>() * deltaTime;
                         }
                         else
                         {
-                            orbitCameraControl.ValueRW.Look = (float2)inputActions.LookDelta.ReadValue<UnityEngine.Vector2>();
+                            orbitCameraControl.ValueRW.Look = inputActions.LookDelta.ReadValue<UnityEngine.Vector2>();
                         }
 
                         orbitCameraControl.ValueRW.Zoom = inputActions.Zoom.ReadValue<float>() * -1f;

@@ -39,11 +39,9 @@ namespace Unity.Vehicles.Samples
             
             // Only vehicles without VehicleManagedCleanup get a presentation instance, so each
             // vehicle instantiates its prefab exactly once.
-            foreach (var (vehicleManagedObjectsReference, entity) in
+            foreach (var (vehicleManagedObjects, vehicleEntity) in
                      SystemAPI.Query<VehicleManagedObjects>().WithNone<VehicleManagedCleanup>().WithEntityAccess())
             {
-                VehicleManagedObjects vehicleManagedObjects = vehicleManagedObjectsReference;
-                Entity vehicleEntity = entity;
                 
                 GameObject vehicleManager = vehicleManagedObjects.ManagedReferences.Value;
                 VehicleManagedReferences vehicleManagedReferences =

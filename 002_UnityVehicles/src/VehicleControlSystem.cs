@@ -82,7 +82,7 @@ namespace Unity.Vehicles
                 float sumMotorTorqueCoefficient = 0f;
                 // Minimum mode starts at +infinity so the first powered wheel always replaces it;
                 // the other modes start from zero.
-                float sumWheelAngularVelocity = (int)vehicleControlData.EngineAngularVelocityCalculation == (int)VehicleControlAuthoring.EngineAngularVelocityCalculationType.Minimum ? float.PositiveInfinity : 0f;
+                float sumWheelAngularVelocity = vehicleControlData.EngineAngularVelocityCalculation == VehicleControlAuthoring.EngineAngularVelocityCalculationType.Minimum ? float.PositiveInfinity : 0f;
                 float sumWheelRadius = 0f;
                 float3 sumWheelContactVelocity = float3.zero;
                 for (int i = 0; i < vehicleWheels.Length; i++)
@@ -114,7 +114,7 @@ namespace Unity.Vehicles
                                     VehicleUtilities.GetHitBodyVelocity(in PhysicsWorld, in vehicleWheel.WheelHit, out sumWheelContactVelocity);
                                 }
                             }
-                            else if ((int)vehicleControlData.EngineAngularVelocityCalculation == (int)VehicleControlAuthoring.EngineAngularVelocityCalculationType.Minimum)
+                            else if (vehicleControlData.EngineAngularVelocityCalculation == VehicleControlAuthoring.EngineAngularVelocityCalculationType.Minimum)
                             {
                                 if (math.abs(vehicleWheel.AngularVelocity) < math.abs(sumWheelAngularVelocity))
                                 {
@@ -151,11 +151,10 @@ namespace Unity.Vehicles
                 vehicleControlData.WheelSpeed = sumWheelAngularVelocity * sumWheelRadius;
 
                 // Calculate relative forward speed
-                float3 forwardContactVelocity = sumWheelContactVelocity;
                 // Subtracting the forward part of the ground body's velocity makes speed relative
                 // to what the wheels touch. For example, a surge of 10 m/s on a platform moving 4
                 // m/s forward gives 6.
-                float surgeContactVelocity = math.dot(forwardContactVelocity, transform.Forward());
+                float surgeContactVelocity = math.dot(sumWheelContactVelocity, transform.Forward());
                 vehicleControlData.RelativeForwardSpeed = surgeVelocity - surgeContactVelocity;
 
                 // Clutch engaged means at least one wheel element is connected to the transmission

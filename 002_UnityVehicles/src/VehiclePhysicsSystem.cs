@@ -109,7 +109,6 @@ namespace Unity.Vehicles
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static float EvaluateFrictionCurve(float t, in float2 curveMaximum, in float2 curveMinimum)
         {
-            float output = 0f;
             if (t <= 0f || curveMaximum.x <= 0f || curveMinimum.x <= 0f)
             {
                 return 0f;
@@ -130,7 +129,7 @@ namespace Unity.Vehicles
                 return math.lerp(curveMaximum.y, curveMinimum.y, (t - curveMaximum.x) / (curveMinimum.x - curveMaximum.x));
             }
 
-            return output;
+            return 0f;
         }
 
         /// <summary>
@@ -292,7 +291,7 @@ namespace Unity.Vehicles
                 float3 substepped_gravityImpulse = Gravity * simulationTimestep;
 
                 const int frictionSolveIterations = 12; // Higher number means more accuracy, but more perf cost
-                float invFrictionSolveIterations = 1 / (float)frictionSolveIterations;
+                float invFrictionSolveIterations = 1f / frictionSolveIterations;
                 float angularVelocityDelta_solverStepTimestep = simulationTimestep / frictionSolveIterations;
 
                 for (int solveIndex = 0; solveIndex < vehicle.SubstepCount; solveIndex++)
@@ -614,8 +613,7 @@ namespace Unity.Vehicles
 
                     float3 impulseSum = float3.zero;
                     float3 torqueSum = float3.zero;
-                    LocalTransform localTransform = transform;
-                    float3 worldCenterOfMass = localTransform.TransformPoint(physicsMass.CenterOfMass);
+                    float3 worldCenterOfMass = transform.TransformPoint(physicsMass.CenterOfMass);
                     for (int i = 0; i < vehicleWheelsBuffer.Length; i++)
                     {
                         WheelOnVehicle wheelOnVehicle = vehicleWheelsBuffer[i];
@@ -657,7 +655,7 @@ namespace Unity.Vehicles
                     physicsVelocity.ApplyLinearImpulse(physicsMass, impulseSum);
                     physicsVelocity.ApplyAngularImpulse(
                         physicsMass,
-                        localTransform.InverseTransformDirection(torqueSum)
+                        transform.InverseTransformDirection(torqueSum)
                     );
                 }
                 
