@@ -11,13 +11,13 @@ namespace Unity.Vehicles.Samples
     /// </summary>
     public class VehicleManagedReferences : MonoBehaviour
     {
+        public GameObject MainGameObject;
+        public GameObject SkidmarkGroup;
+        public GameObject SkidmarkGeneratorPrefab;
         /// <summary>
         /// Lazily created by VehicleManagedSystem. Maps wheel index to its generator; a null value
         /// marks a wheel whose generator failed to instantiate.
         /// </summary>
-        public GameObject MainGameObject;
-        public GameObject SkidmarkGroup;
-        public GameObject SkidmarkGeneratorPrefab;
         [HideInInspector]
         public Dictionary<int, SkidmarkGenerator> SkidmarkGenerators = null;
 
