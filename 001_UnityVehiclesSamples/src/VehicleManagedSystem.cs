@@ -42,7 +42,6 @@ namespace Unity.Vehicles.Samples
             foreach (var (vehicleManagedObjects, vehicleEntity) in
                      SystemAPI.Query<VehicleManagedObjects>().WithNone<VehicleManagedCleanup>().WithEntityAccess())
             {
-                
                 GameObject vehicleManager = vehicleManagedObjects.ManagedReferences.Value;
                 VehicleManagedReferences vehicleManagedReferences =
                     GameObject.Instantiate<GameObject>(vehicleManager).GetComponent<VehicleManagedReferences>();
